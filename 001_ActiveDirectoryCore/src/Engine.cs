@@ -11,6 +11,7 @@ using System.Reflection;
 using ActiveDirectory.Core.Enities;
 using ActiveDirectory.Core.Enums;
 using ActiveDirectory.Core.Helpers;
+using IdentityModel.Client;
 using Newtonsoft.Json;
 using Environment = System.Environment;
 
@@ -993,8 +994,8 @@ namespace ActiveDirectory.Core
 			string clientSecret = Encryption.Decrypt(Environment.MachineName, ConfigurationManager.AppSettings["ClientSecret"]);
 			string clientScopes = ConfigurationManager.AppSettings["ClientScopes"];
 
-			var client = new IdentityModel.Client.TokenClient(tokenEndpoint, clientId, clientSecret);
-			return client.RequestClientCredentialsAsync(clientScopes).Result;
+			var client = new IdentityModel.Client.TokenClient(new HttpClient(), new IdentityModel.Client.TokenClientOptions { Address = tokenEndpoint, ClientId = clientId, ClientSecret = clientSecret });
+			return client.RequestClientCredentialsTokenAsync(clientScopes).Result;
 		}
 
 		private string SafeGroupName(string groupName, string dfeCode)

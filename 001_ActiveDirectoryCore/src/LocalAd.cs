@@ -112,6 +112,7 @@ namespace ActiveDirectory.Core
                                     // The name is re-prefixed with "OU=", so the created RDN is
                                     // always OU even if the source part used other casing.
                                     ou = parent.Children.Add("OU=" + name, "OrganizationalUnit");
+                                    ou.Properties["objectClass"].Value = "organizationalUnit";
                                     ou.CommitChanges();
                                     }
                                 else
@@ -141,8 +142,8 @@ namespace ActiveDirectory.Core
             }
 
         /// <summary>
-        /// Returns a bound entry for the OU if a search finds that DN, else null. The searcher has
-        /// no search root, so it searches the default domain of the process.
+        /// Returns a bound entry for the OU if a search finds that DN, else null. The searcher's root
+        /// is the default entry, so it searches the default domain of the process.
         /// </summary>
         public DirectoryEntry GetOuByDn(string ouDn)
             {
@@ -151,7 +152,7 @@ namespace ActiveDirectory.Core
             string[] propertiesToLoad = { "distinguishedName" };
             // The DN is escaped so its backslashes, asterisks and brackets match literally instead
             // of changing the filter.
-            DirectorySearcher ouSearcher = new DirectorySearcher("(distinguishedName=" + EscapeLdapFilterValue(ouDn) + ")", propertiesToLoad);
+            DirectorySearcher ouSearcher = new DirectorySearcher(new DirectoryEntry(), "(distinguishedName=" + EscapeLdapFilterValue(ouDn) + ")", propertiesToLoad);
             ouSearcher.PageSize = 1000;
 
             var ou = ouSearcher.FindOne();
@@ -242,7 +243,7 @@ namespace ActiveDirectory.Core
             string[] propertiesToLoad = { "distinguishedName" };
             // The anchor value is the id with a fixed "ADAM-" prefix, e.g. id 42 searches
             // (anchor=ADAM-42). AdAnchorAttribute goes into the filter unescaped.
-            DirectorySearcher userSearch = new DirectorySearcher(string.Format("({0}=ADAM-{1})", AdAnchorAttribute, simsidImmutableId), propertiesToLoad);
+            DirectorySearcher userSearch = new DirectorySearcher(new DirectoryEntry(), string.Format("({0}=ADAM-{1})", AdAnchorAttribute, simsidImmutableId), propertiesToLoad);
             userSearch.PageSize = 1000;
             var user = userSearch.FindOne();
             if (user != null)
@@ -263,7 +264,7 @@ namespace ActiveDirectory.Core
             string[] propertiesToLoad = { "distinguishedName" };
             // The account name is stripped of invalid characters rather than escaped, so the
             // lookup must use the same stripping as the name written on create.
-            DirectorySearcher userSearch = new DirectorySearcher("(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
+            DirectorySearcher userSearch = new DirectorySearcher(new DirectoryEntry(), "(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
             userSearch.PageSize = 1000;
             var user = userSearch.FindOne();
             if (user != null)
@@ -296,6 +297,7 @@ namespace ActiveDirectory.Core
                     // The CN equals the stripped account name, so two users with the same name in
                     // one OU collide here.
                     DirectoryEntry user = userOu.Children.Add("CN=" + userName, "User");
+                    user.Properties["objectClass"].Value = "user";
                     user.Properties["sAMAccountName"].Value = userName;
                     // Committed before the password is set because SetUserPassword finds the
                     // account by a fresh search, which only succeeds once the object exists.
@@ -426,7 +428,7 @@ namespace ActiveDirectory.Core
             {
             var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
             string[] propertiesToLoad = { "distinguishedName" };
-            DirectorySearcher userSearch = new DirectorySearcher("(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
+            DirectorySearcher userSearch = new DirectorySearcher(new DirectoryEntry(), "(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
             userSearch.PageSize = 1000;
             var user = userSearch.FindOne();
             if (user != null)
@@ -462,7 +464,7 @@ namespace ActiveDirectory.Core
             {
             var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
             string[] propertiesToLoad = { "distinguishedName" };
-            DirectorySearcher userSearch = new DirectorySearcher("(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
+            DirectorySearcher userSearch = new DirectorySearcher(new DirectoryEntry(), "(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
             userSearch.PageSize = 1000;
             var user = userSearch.FindOne();
             if (user != null)
@@ -473,7 +475,7 @@ namespace ActiveDirectory.Core
 
                 try
                     {
-                    userDe.Properties["userAccountControl"].Value = NORMAL_ACCOUNT;
+                    userDe.Properties["userAccountControl"].Value = NORMAL_ACCOUNT.ToString();
                     userDe.CommitChanges();
                     }
                 catch (Exception ex)
@@ -495,7 +497,7 @@ namespace ActiveDirectory.Core
             {
             var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
             string[] propertiesToLoad = { "distinguishedName", "sAMAccountName" };
-            DirectorySearcher userSearch = new DirectorySearcher(string.Format("({0}=ADAM-{1})", AdAnchorAttribute, simsidImmutableId), propertiesToLoad);
+            DirectorySearcher userSearch = new DirectorySearcher(new DirectoryEntry(), string.Format("({0}=ADAM-{1})", AdAnchorAttribute, simsidImmutableId), propertiesToLoad);
             userSearch.PageSize = 1000;
             var user = userSearch.FindOne();
             if (user != null)
@@ -509,7 +511,7 @@ namespace ActiveDirectory.Core
                 {
                     // 512 + 2 = 514, normal account with the disable bit; like enabling, this
                     // overwrites all other flag bits.
-                    userDe.Properties["userAccountControl"].Value = NORMAL_ACCOUNT + ADS_UF_ACCOUNTDISABLE; //514;
+                    userDe.Properties["userAccountControl"].Value = (NORMAL_ACCOUNT + ADS_UF_ACCOUNTDISABLE).ToString(); //514;
                     userDe.CommitChanges();
                 }
                 catch (Exception ex)
@@ -528,7 +530,7 @@ namespace ActiveDirectory.Core
             {
             var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
             string[] propertiesToLoad = { "distinguishedName" };
-            DirectorySearcher userSearch = new DirectorySearcher("(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
+            DirectorySearcher userSearch = new DirectorySearcher(new DirectoryEntry(), "(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
             userSearch.PageSize = 1000;
             var user = userSearch.FindOne();
             if (user != null)
@@ -539,7 +541,7 @@ namespace ActiveDirectory.Core
 
                 try
                     {
-                    userDe.Properties["userAccountControl"].Value = NORMAL_ACCOUNT + ADS_UF_ACCOUNTDISABLE; 
+                    userDe.Properties["userAccountControl"].Value = (NORMAL_ACCOUNT + ADS_UF_ACCOUNTDISABLE).ToString(); 
                     userDe.CommitChanges();
                     }
                 catch (Exception ex)
@@ -561,7 +563,7 @@ namespace ActiveDirectory.Core
             {
             var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
             string[] propertiesToLoad = { "distinguishedName" };
-            DirectorySearcher userSearch = new DirectorySearcher("(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
+            DirectorySearcher userSearch = new DirectorySearcher(new DirectoryEntry(), "(sAMAccountName=" + Common.StripInvalidAdCharacters(sAMAccountName) + ")", propertiesToLoad);
             userSearch.PageSize = 1000;
             var user = userSearch.FindOne();
             if (user != null)
@@ -621,7 +623,7 @@ namespace ActiveDirectory.Core
             var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
 
             string[] propertiesToLoad = { "distinguishedName" };
-            DirectorySearcher groupSearch = new DirectorySearcher("(sAMAccountName=" + Common.StripInvalidAdCharacters(groupName) + ")", propertiesToLoad);
+            DirectorySearcher groupSearch = new DirectorySearcher(new DirectoryEntry(), "(sAMAccountName=" + Common.StripInvalidAdCharacters(groupName) + ")", propertiesToLoad);
             groupSearch.PageSize = 1000;
             var group = groupSearch.FindOne();
             if (group != null)
@@ -656,6 +658,7 @@ namespace ActiveDirectory.Core
                         {
                         Logging.WriteInformation(method, "   Creating Group '" + name + "' in '" + Common.Simplify(groupsOu.Path) + "'");
                         DirectoryEntry group = groupsOu.Children.Add("CN=" + name, "Group");
+                        group.Properties["objectClass"].Value = "group";
                         group.Properties["sAMAccountName"].Value = name;
                         group.Properties["displayName"].Value = groupName;
                         group.Properties["description"].Value = description;
