@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mode=${1:-test}
 export SAMBA_ADMIN_PASSWORD=${SAMBA_ADMIN_PASSWORD:-Passw0rd.Test1}
-export PATH=$PWD/.tools:$PATH MONO_IOMAP=all
+export PATH=$PWD/.tools:$PATH
 
 command -v mono >/dev/null && command -v mono-service >/dev/null ||
     { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete >/dev/null; }
@@ -31,3 +31,21 @@ cp .run/Secrets.config 003_ActiveDirectoryTests/bin/Debug/net48/
 if [ "$mode" = test ]; then
     exec dotnet test ActiveDirectory.slnx --no-build
 fi
+
+# start: the API stand-in serves the sample, the registry gets its organisation id and a fresh
+# sequence for the fresh domain, and mono-service runs the service with a pass every minute.
+service=002_ActiveDirectoryWindowsService/bin/Debug/net48
+sed 's|</appSettings>|  <add key="Interval" value="1" />\n</appSettings>|' .run/Secrets.config > $service/Secrets.config
+for pidfile in .run/api.pid .run/service.lock; do
+    [ -f $pidfile ] && kill "$(cat $pidfile)" 2>/dev/null && sleep 1
+    rm -f $pidfile
+done
+csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\SOFTWARE\ActiveDirectory.Core\", \"OrganisationId\", \"$(sample organisationId)\");
+    Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\SOFTWARE\ActiveDirectory.Core\", \"Sequence\", 0L, Microsoft.Win32.RegistryValueKind.QWord);"
+rm -rf .run/eventlog
+nohup mono "$api" stubs/ProvisioningApi/sample.json > .run/api.log 2>&1 &
+echo $! > .run/api.pid
+MONO_EVENTLOG_TYPE=local:$PWD/.run/eventlog mono-service -l:$PWD/.run/service.lock -d:$PWD/$service ActiveDirectory.WindowsService.exe
+sleep 2
+echo "API stand-in pid $(cat .run/api.pid), service pid $(cat .run/service.lock), DC pid $(cat .run/samba/run/samba.pid)"
+echo "Log: .run/eventlog/Application/*.log"

@@ -52,6 +52,19 @@ namespace ActiveDirectory.Tests
             }
 
         /// <summary>
+        /// Empties the changes and records and restores the client secret of the settings.
+        /// </summary>
+        public void Clear()
+            {
+            ClientSecret = "sample-secret";
+            ChangedUsers.Clear();
+            ChangedGroups.Clear();
+            Users.Clear();
+            Groups.Clear();
+            Passwords.Clear();
+            }
+
+        /// <summary>
         /// Writes the changes and records to the data file, which the stand-in reads on each request.
         /// </summary>
         public void Save()

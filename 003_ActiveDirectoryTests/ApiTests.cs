@@ -12,9 +12,7 @@ namespace ActiveDirectory.Tests
         public ApiTests(ApiStandIn api)
             {
             _api = api;
-            _api.ClientSecret = "sample-secret";
-            _api.ChangedUsers.Clear();
-            _api.ChangedGroups.Clear();
+            _api.Clear();
             _api.ChangedUsers.Add(new ChangedUser { Sequence = 10, ExternalIdentifier = "api-u1", Action = "C" });
             _api.ChangedUsers.Add(new ChangedUser { Sequence = 12, ExternalIdentifier = "api-u2", Action = "U" });
             _api.ChangedGroups.Add(new ChangedGroup { Sequence = 11, ExternalIdentifier = "api-g1", Action = "U", ChangeType = "GM" });
