@@ -15,6 +15,7 @@ if [ -f "$dir/run/samba.pid" ]; then
     for _ in $(seq 100); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
 fi
 rm -rf "$dir"
+mkdir -p .run
 
 samba-tool domain provision --targetdir="$dir" --realm=TESTLAB.EXAMPLE --domain=TESTLAB --server-role=dc \
     --dns-backend=NONE --adminpass="$password" --option="interfaces = lo" --option="bind interfaces only = yes" \
