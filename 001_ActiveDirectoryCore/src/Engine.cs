@@ -684,7 +684,7 @@ namespace ActiveDirectory.Core
 							int iResult = ad.RemoveUsersFromGroup(deGroup, removeUsers);
 							if (iResult != removeUsers.Count)
 							{
-								Logging.WriteError(logKey, $"Expected to add {removeUsers.Count} AddUsersToGroup() returned {iResult}");
+								Logging.WriteError(logKey, $"Expected to remove {removeUsers.Count} RemoveUsersFromGroup() returned {iResult}");
 							}
 						}
 						catch (Exception ex)
