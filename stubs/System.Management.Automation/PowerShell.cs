@@ -52,8 +52,7 @@ namespace System.Management.Automation
                 process.ErrorDataReceived += (sender, e) =>
                     {
                     if (!string.IsNullOrWhiteSpace(e.Data))
-                        lock (Streams.Error)
-                            Streams.Error.Add(new ErrorRecord(e.Data));
+                        Streams.Error.Add(new ErrorRecord(e.Data));
                     };
                 process.Start();
                 process.BeginErrorReadLine();
