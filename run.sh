@@ -4,7 +4,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mode=${1:-test}
 export SAMBA_ADMIN_PASSWORD=${SAMBA_ADMIN_PASSWORD:-Passw0rd.Test1}
-export PATH=$PWD/.tools:$PATH
+# Mono's LDAP client can abort the process when the GC finalizes an open connection; a large
+# nursery keeps collections out of the test run and the service's early passes.
+export PATH=$PWD/.tools:$PATH MONO_GC_PARAMS=nursery-size=1g
 
 command -v mono >/dev/null && command -v mono-service >/dev/null ||
     { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete >/dev/null; }
