@@ -142,8 +142,7 @@ namespace ProvisioningApi
                 }
 
             var token = Guid.NewGuid().ToString("N");
-            lock (IssuedTokens)
-                IssuedTokens.Add(token);
+            IssuedTokens.Add(token);
             Write(context, 200, JsonConvert.SerializeObject(new { access_token = token, token_type = "Bearer", expires_in = 3600 }));
             }
 
