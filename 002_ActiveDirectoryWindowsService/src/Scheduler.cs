@@ -102,6 +102,8 @@ namespace ActiveDirectory.WindowsService
                 using (var systemLog = new EventLog("Application") {Source = "ESS.ADAM.Provisioning"})
                     systemLog.WriteEntry("Failure during ActiveDirectory.WindowsService.OnStart " + ex.Message,
                         EventLogEntryType.Error);
+                // The service manager then reports the start as failed.
+                throw;
             }
         }
 
@@ -183,8 +185,8 @@ namespace ActiveDirectory.WindowsService
 
                 _isRunning = false;
                 // Restarts the timer after every pass, successful or not, which keeps the schedule
-                // going.
-                _mainTimer.Start();
+                // going; once OnStop has cleared the timer, nothing is restarted.
+                _mainTimer?.Start();
             }
         }
 
