@@ -34,6 +34,7 @@ namespace ActiveDirectory.Tests
                 { "displayName", "Jane Smith" },
                 { "employeeID", "ADAM-20573" }
                 });
+            _ad.EnableUserAccount("Jane.Smith");
 
             new Engine().DeveloperTesting3();
 

@@ -11,7 +11,7 @@ namespace ActiveDirectory.Tests
         [Fact]
         public void RunScriptsRunsEachScriptInNameOrderAfterAFailure()
             {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + " scripts");
             Directory.CreateDirectory(folder);
             var outFile = Path.Combine(folder, "out.txt");
             File.WriteAllText(Path.Combine(folder, "01-fails.ps1"), "param($User)\nthrow 'first script fails'\n");
@@ -21,6 +21,28 @@ namespace ActiveDirectory.Tests
             Assert.True(new PowerShell().RunScripts(folder, "User", "O'Neil"));
 
             Assert.Equal("O'Neil|from the engine", File.ReadAllText(outFile).Trim());
+            }
+
+        [Fact]
+        public void RunScriptsRunsTheScriptWhenItsEventSourceCannotBeMade()
+            {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "Application"));
+            // A file where Mono's file event log keeps the source's folder stops the source being made.
+            File.WriteAllText(Path.Combine(folder, "Application", "Example.ADAM.Provisioning"), "");
+            var outFile = Path.Combine(folder, "out.txt");
+            File.WriteAllText(Path.Combine(folder, "01-writes.ps1"), "param($Group)\nSet-Content -Path '" + outFile + "' -Value $Group\n");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
+            try
+                {
+                new PowerShell().RunScripts(folder, "Group", "777 Choir");
+                }
+            finally
+                {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+                }
+
+            Assert.Equal("777 Choir", File.ReadAllText(outFile).Trim());
             }
         }
     }

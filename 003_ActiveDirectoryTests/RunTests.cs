@@ -98,7 +98,8 @@ namespace ActiveDirectory.Tests
             Assert.Equal("Display 4001", user.Properties["displayName"].Value);
             Assert.Equal("Given 4001", user.Properties["givenName"].Value);
             Assert.Equal("Sn 4001", user.Properties["sn"].Value);
-            Assert.False(IsDisabled(user));
+            // A new account is enabled only once its password is set, which Mono cannot do.
+            Assert.True(IsDisabled(user));
             Assert.True(IsMember("carl.create", "777 Chess"));
             Assert.True(IsMember("carl.create", "777 Drama"));
             Assert.Equal(101, Core.Helpers.Registry.GetSequence());
@@ -126,6 +127,7 @@ namespace ActiveDirectory.Tests
             {
             AddUser("run-u3", "4003", "dora.delete", Pupils);
             Pass("C", "run-u3");
+            _ad.EnableUserAccount("dora.delete");
             AddUser("run-u3", "4003", "dora.delete", Leavers);
 
             Pass("D", "run-u3");

@@ -59,8 +59,8 @@ namespace ActiveDirectory.Core
 					ocsValues.Add("sAMAccountName", "jdoe");
 					ocsValues.Add("comment", "Created by SIMS ID");
 					ocsValues.Add(_anchorAttribute, "ADAM-1234567890");
+					deUser = ad.CreateUser("OU=Users,OU=School1,OU=Unit Test,OU=DevTesting,DC=testlab,DC=example", "<password>", ocsValues);
 				}
-				deUser = ad.CreateUser("OU=Users,OU=School1,OU=Unit Test,OU=DevTesting,DC=testlab,DC=example", "<password>", ocsValues);
 
 				ocsValues = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
 				ocsValues.Add("displayName", "John Doe (Changed)");
@@ -189,10 +189,10 @@ namespace ActiveDirectory.Core
 								{
 									Dictionary<string, string> adValues = RunUserAdActions(userDetails, changedUser.Action, changedUser.ChangeType);
 
-									// Environment variables are set on this process and are never
-									// cleared, so a value left by an earlier change (for example
-									// an ADAM- attribute this user lacks) is still visible to
-									// later scripts.
+									// Environment variables are set on this process; those of the
+									// earlier change are cleared first, so scripts see only this
+									// user's values.
+									ClearScriptVariables();
 									System.Environment.SetEnvironmentVariable("ADAM-action", changedUser.Action);
 									System.Environment.SetEnvironmentVariable("ADAM-change", changedUser.ChangeType);
 									foreach (KeyValuePair<string, string> KVP in adValues)
@@ -239,6 +239,7 @@ namespace ActiveDirectory.Core
 
 									RunGroupAdActions(groupDetails, changedGroup.Action, changedGroup.ChangeType);
 
+									ClearScriptVariables();
 									System.Environment.SetEnvironmentVariable("ADAM-action", changedGroup.Action);
 									System.Environment.SetEnvironmentVariable("ADAM-change", changedGroup.ChangeType);
 									System.Environment.SetEnvironmentVariable("ADAM-company", groupDetails.CompanyCode);
@@ -291,8 +292,12 @@ namespace ActiveDirectory.Core
 				// Disable account
 				ad.DisableUserAccount(employeeId);
 
-				// Is the user in the correct OU
+				// Is the user in the correct OU; a user with no account has nothing to move
 				DirectoryEntry de = ad.GetUserByAnchorAttribute(employeeId);
+				if (de == null)
+				{
+					return adValues;
+				}
 
 				string currentOu = Helpers.Common.GetOuOnly(de.Path);
 				string requiredOu = Helpers.Common.GetOuOnly(user.OuMapping);
@@ -393,9 +398,9 @@ namespace ActiveDirectory.Core
 			{
 				foreach (KeyValuePair<string, string> attribute in user.Attributes)
 				{
-					// Attributes from the service overwrite the standard values set above, except
-					// the home drive, home directory and profile path added next, which throw if
-					// the service already supplied the same key.
+					// Attributes from the service overwrite the standard values set above; the home
+					// drive, home directory and profile path set next replace any the service
+					// supplied.
 					if (!adValues.ContainsKey(attribute.Key))
 					{
 						adValues.Add(attribute.Key, attribute.Value);
@@ -406,9 +411,9 @@ namespace ActiveDirectory.Core
 					}
 				}
 			}
-			adValues.Add("homeDrive", user.HomeDriveLetter);
-			adValues.Add("homeDirectory", user.HomeDrivePath);
-			adValues.Add("profilePath", user.ProfilePath);
+			adValues["homeDrive"] = user.HomeDriveLetter;
+			adValues["homeDirectory"] = user.HomeDrivePath;
+			adValues["profilePath"] = user.ProfilePath;
 
 			// The anchor attribute is always forced to "ADAM-" plus the employee id, e.g. employee
 			// 20573 becomes "ADAM-20573", whatever the service sent.
@@ -693,6 +698,17 @@ namespace ActiveDirectory.Core
 						}
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// Removes the ADAM- environment variables that an earlier change set for its scripts.
+		/// </summary>
+		private void ClearScriptVariables()
+		{
+			foreach (string name in Environment.GetEnvironmentVariables().Keys.Cast<string>().Where(k => k.StartsWith("ADAM-")).ToList())
+			{
+				Environment.SetEnvironmentVariable(name, null);
 			}
 		}
 

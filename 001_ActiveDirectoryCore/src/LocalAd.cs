@@ -37,8 +37,8 @@ namespace ActiveDirectory.Core
         private String AdAnchorAttribute;
 
         /// <summary>
-        /// Any failure here is only logged, so the object can exist with null server path or
-        /// credentials and later binds then fail on first use.
+        /// A failure to read the settings or decrypt the service account is logged and thrown, so no
+        /// object is made without its credentials.
         /// </summary>
         public LocalAd(string adAnchorAttribute)
             {
@@ -65,6 +65,7 @@ namespace ActiveDirectory.Core
                 var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
 
                 Logging.WriteException(method, ex, "Exception in LocalAd() constructor");
+                throw;
                 }
             }
 
@@ -305,14 +306,16 @@ namespace ActiveDirectory.Core
 
                     user.RefreshCache();
                     // Set password
+                    bool passwordSet;
                     if (!string.IsNullOrEmpty(userPassword))
-                        SetUserPassword(userName, userPassword);
+                        passwordSet = SetUserPassword(userName, userPassword);
                     else
-                        SetUserPassword(userName, GenerateRandomPassword());
+                        passwordSet = SetUserPassword(userName, GenerateRandomPassword());
 
 
-                    // Enable account
-                    EnableUserAccount(userName);
+                    // Enable account, only once it has its password
+                    if (passwordSet)
+                        EnableUserAccount(userName);
 
                     // Set the rest of the Properties
                     foreach (var prop in properties)
@@ -556,10 +559,10 @@ namespace ActiveDirectory.Core
             }
 
         /// <summary>
-        /// Goes through ADSI SetPassword, which needs a secure bind or Kerberos. Failures are only
-        /// logged, so a user can remain without the intended password.
+        /// Goes through ADSI SetPassword, which needs a secure bind or Kerberos. Returns false when
+        /// the account is not found or the password is not set; a failed set is logged.
         /// </summary>
-        private void SetUserPassword(string sAMAccountName, string userPassword)
+        private bool SetUserPassword(string sAMAccountName, string userPassword)
             {
             var method = _product + "." + _class + "." + MethodBase.GetCurrentMethod().Name + "()";
             string[] propertiesToLoad = { "distinguishedName" };
@@ -576,6 +579,7 @@ namespace ActiveDirectory.Core
                     {
                     userDe.Invoke("SetPassword", new object[] { userPassword });
                     userDe.CommitChanges();
+                    return true;
                     }
                 catch (Exception ex)
                     {
@@ -586,6 +590,7 @@ namespace ActiveDirectory.Core
                     userDe.RefreshCache();
                     }
                 }
+            return false;
             }
 
         /// <summary>

@@ -42,25 +42,27 @@ namespace ActiveDirectory.Core
 
             try
                 {
-                System.Management.Automation.PowerShell ps = System.Management.Automation.PowerShell.Create();
-                ps.AddScript("Set-ExecutionPolicy -Scope CurrentUser -ExecutionPolicy UnRestricted -Force");
-                var results = ps.Invoke();
-                if (ps.Streams.Error.Any())
+                using (System.Management.Automation.PowerShell ps = System.Management.Automation.PowerShell.Create())
                     {
-                    foreach (ErrorRecord error in ps.Streams.Error)
+                    ps.AddScript("Set-ExecutionPolicy -Scope CurrentUser -ExecutionPolicy UnRestricted -Force");
+                    var results = ps.Invoke();
+                    if (ps.Streams.Error.Any())
                         {
-                        Logging.WritePowerShellError(method, error);
+                        foreach (ErrorRecord error in ps.Streams.Error)
+                            {
+                            Logging.WritePowerShellError(method, error);
+                            }
                         }
-                    }
-                if (results.Any())
-                    {
-                    var output = new List<String>();
-                    foreach (var result in results)
+                    if (results.Any())
                         {
-                        if (result != null)
-                            output.Add(result.ToString());
+                        var output = new List<String>();
+                        foreach (var result in results)
+                            {
+                            if (result != null)
+                                output.Add(result.ToString());
+                            }
+                        Logging.WriteInformation(method, String.Join(System.Environment.NewLine, output));
                         }
-                    Logging.WriteInformation(method, String.Join(System.Environment.NewLine, output));
                     }
                 }
             catch (Exception ex)
@@ -82,44 +84,52 @@ namespace ActiveDirectory.Core
                 {
                 try
                     {
-                    using (var eventLog = new System.Diagnostics.EventLog("Application"))
+                    try
                         {
-                        // Writing this entry needs an event source already registered or rights to
-                        // create one; if not, the script is skipped and only logged.
-                        eventLog.Source = ("Example.ADAM.Provisioning");
-                        eventLog.WriteEntry(method + " Running script " + script, System.Diagnostics.EventLogEntryType.Information);
-                        }
-
-                    Runspace runSpace = RunspaceFactory.CreateRunspace();
-                    System.Management.Automation.PowerShell ps = System.Management.Automation.PowerShell.Create();
-
-                    PSCommand pscommand = new PSCommand();
-                    // The name is put in single quotes with each quote doubled, so O'Neil is
-                    // passed as 'O''Neil' and stays one argument. The script path itself is not
-                    // quoted, so a folder path with spaces breaks the command.
-                    pscommand.AddScript(script + " -" + parameterName + " '" + (userOrGroupName ?? "").Replace("'", "''") + "'"); // paramaters
-                    ps.Commands = pscommand;
-
-                    runSpace.Open();
-                    ps.Runspace = runSpace;
-                    Collection<PSObject> result = ps.Invoke();
-                    if (ps.Streams.Error.Count > 0)
-                        {
-                        foreach (ErrorRecord error in ps.Streams.Error)
+                        using (var eventLog = new System.Diagnostics.EventLog("Application"))
                             {
-                            Logging.WritePowerShellError(method, error);
+                            // Writing this entry needs an event source already registered or rights
+                            // to create one; if not, the failure is logged and the script still runs.
+                            eventLog.Source = ("Example.ADAM.Provisioning");
+                            eventLog.WriteEntry(method + " Running script " + script, System.Diagnostics.EventLogEntryType.Information);
                             }
                         }
-                    // INFORMATION
-                    if (result.Any())
+                    catch (Exception ex)
                         {
-                        var output = new List<String>();
-                        foreach (var info in result)
+                        Logging.WriteException(method, ex, null);
+                        }
+
+                    using (Runspace runSpace = RunspaceFactory.CreateRunspace())
+                    using (System.Management.Automation.PowerShell ps = System.Management.Automation.PowerShell.Create())
+                        {
+                        PSCommand pscommand = new PSCommand();
+                        // The script path and the name are put in single quotes with each quote
+                        // doubled, and the path is run with the call operator, so a folder path
+                        // with spaces stays one command and O'Neil is passed as 'O''Neil'.
+                        pscommand.AddScript("& '" + script.Replace("'", "''") + "' -" + parameterName + " '" + (userOrGroupName ?? "").Replace("'", "''") + "'"); // paramaters
+                        ps.Commands = pscommand;
+
+                        runSpace.Open();
+                        ps.Runspace = runSpace;
+                        Collection<PSObject> result = ps.Invoke();
+                        if (ps.Streams.Error.Count > 0)
                             {
-                            if (info != null)
-                                output.Add(info.ToString());
+                            foreach (ErrorRecord error in ps.Streams.Error)
+                                {
+                                Logging.WritePowerShellError(method, error);
+                                }
                             }
-                        Logging.WriteInformation(method, String.Join(System.Environment.NewLine, output));
+                        // INFORMATION
+                        if (result.Any())
+                            {
+                            var output = new List<String>();
+                            foreach (var info in result)
+                                {
+                                if (info != null)
+                                    output.Add(info.ToString());
+                                }
+                            Logging.WriteInformation(method, String.Join(System.Environment.NewLine, output));
+                            }
                         }
                     }
                 catch (Exception ex)

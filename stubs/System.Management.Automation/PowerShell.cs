@@ -12,7 +12,7 @@ namespace System.Management.Automation
     /// Holds the script text; Invoke runs it with pwsh from the PATH, standard output lines
     /// becoming the results and standard error lines the error records.
     /// </summary>
-    public class PowerShell
+    public class PowerShell : IDisposable
         {
         private StringBuilder _script = new StringBuilder();
 
@@ -65,6 +65,13 @@ namespace System.Management.Automation
                 }
 
             return results;
+            }
+
+        /// <summary>
+        /// Each Invoke ends its own process, so nothing is left to release.
+        /// </summary>
+        public void Dispose()
+            {
             }
         }
 

@@ -20,9 +20,13 @@ namespace System.Management.Automation.Runspaces
     /// <summary>
     /// Each Invoke starts its own pwsh process, so a runspace has no state.
     /// </summary>
-    public class Runspace
+    public class Runspace : IDisposable
         {
         public void Open()
+            {
+            }
+
+        public void Dispose()
             {
             }
         }
