@@ -28,7 +28,7 @@ cat > .run/Secrets.config <<XML
   <add key="Ldap.User.Password" value="$(encrypted "$SAMBA_ADMIN_PASSWORD")" />
 </appSettings>
 XML
-cp .run/Secrets.config 003_ActiveDirectoryTests/bin/Debug/net48/
+cp .run/Secrets.config ActiveDirectory.Tests/bin/Debug/net48/
 
 if [ "$mode" = test ]; then
     exec dotnet test ActiveDirectory.slnx --no-build
@@ -36,7 +36,7 @@ fi
 
 # start: the API stand-in serves the sample, the registry gets its organisation id and a fresh
 # sequence for the fresh domain, and mono-service runs the service with a pass every minute.
-service=002_ActiveDirectoryWindowsService/bin/Debug/net48
+service=ActiveDirectory.WindowsService/bin/Debug/net48
 sed 's|</appSettings>|  <add key="Interval" value="1" />\n</appSettings>|' .run/Secrets.config > $service/Secrets.config
 for pidfile in .run/api.pid .run/service.lock; do
     [ -f $pidfile ] && kill "$(cat $pidfile)" 2>/dev/null && sleep 1
