@@ -598,13 +598,13 @@ namespace ActiveDirectory.Core
 						{
 							// Only members whose anchor value starts with "ADAM-" are counted, so
 							// accounts this tool did not create are never removed from the group.
-							string test1 = de.Properties[_anchorAttribute].Value?.ToString();
-							string test2 = de.Properties["sAMAccountName"].Value.ToString();
-							if (!string.IsNullOrEmpty(test1))
+							string anchorValue = de.Properties[_anchorAttribute].Value?.ToString();
+							string accountName = de.Properties["sAMAccountName"].Value.ToString();
+							if (!string.IsNullOrEmpty(anchorValue))
 							{
-								if (test1.StartsWith("ADAM-"))
+								if (anchorValue.StartsWith("ADAM-"))
 								{
-									currentUsers.Add(test2.ToLower());
+									currentUsers.Add(accountName.ToLower());
 								}
 							}
 						}
@@ -650,10 +650,10 @@ namespace ActiveDirectory.Core
 								{
 									Logging.WriteInformation(logKey, $" Adding user {member.Name}");
 
-									ChangedUserDetails test = GetUserDetails(member.ExternalId);
+									ChangedUserDetails userDetails = GetUserDetails(member.ExternalId);
 									// Each added member is created or updated first, without group
 									// handling, so it exists before AddUsersToGroup runs.
-									CreateOrUpdateUser(ad, test, false);
+									CreateOrUpdateUser(ad, userDetails, false);
 								}
 							}
 							catch (Exception ex)
@@ -780,11 +780,11 @@ namespace ActiveDirectory.Core
 						if (response.StatusCode == HttpStatusCode.OK)
 						{
 							string body = response.Content.ReadAsStringAsync().Result;
-							string machineName = Registry.GetOrganisationId();
+							string organisationId = Registry.GetOrganisationId();
 							// Response bodies are decrypted with the organisation id in lower
 							// case, while the client credentials below are decrypted with the
 							// machine name.
-							password = Encryption.Decrypt(machineName.ToLower(), body);
+							password = Encryption.Decrypt(organisationId.ToLower(), body);
 						}
 						else
 						{
@@ -841,8 +841,8 @@ namespace ActiveDirectory.Core
 						if (response.StatusCode == HttpStatusCode.OK)
 						{
 							string body = response.Content.ReadAsStringAsync().Result;
-							string machineName = Registry.GetOrganisationId();
-							string jsonBody = Encryption.Decrypt(machineName.ToLower(), body);
+							string organisationId = Registry.GetOrganisationId();
+							string jsonBody = Encryption.Decrypt(organisationId.ToLower(), body);
 							user = JsonConvert.DeserializeObject<ChangedUserDetails>(jsonBody);
 							bResult = true;
 						}
@@ -901,8 +901,8 @@ namespace ActiveDirectory.Core
 						if (response.StatusCode == HttpStatusCode.OK)
 						{
 							string body = response.Content.ReadAsStringAsync().Result;
-							string machineName = Registry.GetOrganisationId();
-							string jsonBody = Encryption.Decrypt(machineName.ToLower(), body);
+							string organisationId = Registry.GetOrganisationId();
+							string jsonBody = Encryption.Decrypt(organisationId.ToLower(), body);
 							group = JsonConvert.DeserializeObject<ChangedGroupDetails>(jsonBody);
 							bResult = true;
 						}
@@ -968,8 +968,8 @@ namespace ActiveDirectory.Core
 						if (response.StatusCode == HttpStatusCode.OK)
 						{
 							string body = response.Content.ReadAsStringAsync().Result;
-							string machineName = Registry.GetOrganisationId();
-							string jsonBody = Encryption.Decrypt(machineName.ToLower(), body);
+							string organisationId = Registry.GetOrganisationId();
+							string jsonBody = Encryption.Decrypt(organisationId.ToLower(), body);
 							changes = JsonConvert.DeserializeObject<Changes>(jsonBody);
 							bResult = true;
 						}
